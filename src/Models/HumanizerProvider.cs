@@ -1,0 +1,3 @@
+namespace InterviewCopilot.Models;
+
+public enum HumanizerProvider { WriteHuman, StealthGpt }
