@@ -78,7 +78,7 @@ public enum CaptionSourceKind
 /// <summary>The audio a local speech engine listens to.</summary>
 public enum AudioInput { SystemAudio, Microphone }
 
-public enum ServiceStatus { Off, Connecting, Ready, Error }
+public enum ServiceStatus { Off, Connecting, Ready, Error, NeedsSetup }
 
 public enum TranscriptKind { Caption, Typed, Answer, Spoken }
 

@@ -2,9 +2,6 @@ using InterviewCopilot.Models;
 
 namespace InterviewCopilot.Services;
 
-/// <summary>How thorough the answer is.</summary>
-public enum AnswerLength { Normal, Short, Long }
-
 /// <summary>A source of transcript lines from spoken audio.</summary>
 public interface ICaptionSource : IDisposable
 {
