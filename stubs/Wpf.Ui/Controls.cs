@@ -1,0 +1,66 @@
+// Stands in for WPF-UI's controls: the text box with a placeholder, the window and the message box.
+using System.Windows;
+using System.Windows.Controls;
+using Wpf.Ui.Markup;
+
+namespace Wpf.Ui.Controls;
+
+/// <summary>A text box whose template shows <see cref="PlaceholderText"/> while it is empty.</summary>
+public class TextBox : System.Windows.Controls.TextBox
+{
+    public static readonly DependencyProperty PlaceholderTextProperty = DependencyProperty.Register(
+        nameof(PlaceholderText), typeof(string), typeof(TextBox), new PropertyMetadata(""));
+
+    public string PlaceholderText
+    {
+        get => (string)GetValue(PlaceholderTextProperty);
+        set => SetValue(PlaceholderTextProperty, value);
+    }
+}
+
+/// <summary>A window that takes its colours from the theme dictionary.</summary>
+public class FluentWindow : Window
+{
+    public FluentWindow()
+    {
+        SetResourceReference(BackgroundProperty, ThemesDictionary.BackgroundKey);
+        SetResourceReference(ForegroundProperty, ThemesDictionary.ForegroundKey);
+    }
+}
+
+public enum MessageBoxResult { None, Primary, Secondary }
+
+/// <summary>A message window with one close button, shown without blocking the caller.</summary>
+public class MessageBox : FluentWindow
+{
+    public string CloseButtonText { get; set; } = "Close";
+
+    public MessageBox()
+    {
+        SizeToContent = SizeToContent.WidthAndHeight;
+        MaxWidth = 560;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        ResizeMode = ResizeMode.NoResize;
+    }
+
+    /// <summary>Shows the message (text wrapped, close button under it) and completes when the window
+    /// closes: None for the close button or the window's own close.</summary>
+    public Task<MessageBoxResult> ShowDialogAsync(bool showAsDialog = true, CancellationToken cancellationToken = default)
+    {
+        var done = new TaskCompletionSource<MessageBoxResult>();
+        var close = new Button { Content = CloseButtonText, IsCancel = true, IsDefault = true, MinWidth = 80, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+        close.Click += (_, _) => Close();
+        var body = Content is string text ? new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap } : Content;
+        var panel = new StackPanel { Margin = new Thickness(16) };
+        panel.Children.Add(body as UIElement ?? new ContentControl { Content = body });
+        panel.Children.Add(close);
+        Content = panel;
+        Closed += (_, _) => done.TrySetResult(MessageBoxResult.None);
+        cancellationToken.Register(() => Dispatcher.BeginInvoke(Close));
+        if (showAsDialog)
+            Dispatcher.BeginInvoke(() => ShowDialog());
+        else
+            Show();
+        return done.Task;
+    }
+}
