@@ -452,7 +452,6 @@ public sealed partial class MainViewModel : ObservableObject
         {
             KnowledgeSummary = KnowledgeFiles.Count == 0 ? "No knowledge files attached." : "No files selected.";
             KnowledgeWarning = "";
-            return;
         }
         else
         {
