@@ -5,7 +5,7 @@ public sealed class CaptionSettings
 {
     public CaptionSourceKind Source { get; set; } = CaptionSourceKind.Auto;
 
-    /// <summary>Which audio the local speech-to-text listens to. Ignored by every other source.</summary>
+    /// <summary>Which audio the local and cloud speech-to-text listen to. Ignored by Live Captions.</summary>
     public AudioInput Input { get; set; } = AudioInput.SystemAudio;
 
     public CaptionLanguage Language { get; set; } = CaptionLanguage.English;

@@ -77,6 +77,7 @@ public sealed class DeepgramCaptionSource : SnapshotCaptionSource
         if (_run is not null) return;
 
         _audioProblem = false;
+        _audio.Input = _settings().Input;
         _cts = new CancellationTokenSource();
         ResetDiffer();
         _transcript.Reset();

@@ -1,6 +1,8 @@
 // Stands in for the program's own server (OpenAiSettings.ProxyBaseUrl and HumanizerSettings.ProxyBaseUrl):
 // the OpenAI-style chat endpoint (streamed or not), the config flags and credits, the cloud captions
-// token and the humanizer. Every reply is worked out from the request it answers (see Writer.cs).
+// token and its listen socket (Listen.cs), and the humanizer. Every reply is worked out from the request
+// it answers (see Writer.cs).
+using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -59,22 +61,26 @@ public static class Program
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 
         var app = builder.Build();
+        // The captions tokens issued so far: the listen socket opens for these only.
+        var issued = new ConcurrentDictionary<string, byte>();
+        app.UseWebSockets();
         app.MapMethods("/", ["GET", "HEAD"], () => "InterviewServer stand-in");
         app.MapGet("/v1/config", (HttpRequest request) => Config(request, account));
-        app.MapPost("/v1/stt/token", (HttpRequest request) => SttTokenAsync(request, account));
+        app.MapPost("/v1/stt/token", (HttpRequest request) => SttTokenAsync(request, account, issued));
+        app.Map("/v1/listen", (HttpContext http) => Listen.RunAsync(http, issued, app.Lifetime.ApplicationStopping));
         app.MapPost("/v1/chat/completions", (HttpContext http) => ChatAsync(http));
         app.MapPost("/v1/humanize", (HttpRequest request) => HumanizeAsync(request));
         return app;
     }
 
-    private static string? Bearer(HttpRequest request)
+    internal static string? Bearer(HttpRequest request)
     {
         var header = request.Headers.Authorization.ToString();
         return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && header[7..].Trim() is { Length: > 0 } token
             ? token : null;
     }
 
-    private static IResult Refuse(int status, string message) =>
+    internal static IResult Refuse(int status, string message) =>
         Results.Json(new { error = new { message } }, statusCode: status);
 
     private const string NoToken = "No server token was sent: set it in Settings.";
@@ -103,16 +109,18 @@ public static class Program
         return Results.Json(config);
     }
 
-    private static async Task<IResult> SttTokenAsync(HttpRequest request, Account account)
+    private static async Task<IResult> SttTokenAsync(HttpRequest request, Account account, ConcurrentDictionary<string, byte> issued)
     {
         if (Bearer(request) is null) return Refuse(403, "Cloud captions need a server token: set it in Settings.");
         if (!account.CloudCaptions) return Refuse(403, "Cloud captions are not enabled for this account.");
         var body = await JsonNode.ParseAsync(request.Body);
         var language = (string?)body?["language"] is { Length: > 0 } code ? code : "en";
+        var token = Guid.NewGuid().ToString("N");
+        issued[token] = 0;
         // The listen socket is on this same server, at the address the client used to get here.
         return Results.Json(new
         {
-            token = Guid.NewGuid().ToString("N"),
+            token,
             url = $"ws://{request.Host}/v1/listen?language={Uri.EscapeDataString(language)}",
         });
     }
