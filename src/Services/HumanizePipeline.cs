@@ -170,7 +170,7 @@ public sealed class HumanizePipeline
     /// a terminator run followed by whitespace, so a dot inside a word (a version number,
     /// mid-URL) does not end it; returns <paramref name="from"/> when no provable end exists yet.
     /// </summary>
-    private static int FirstSentenceEnd(string text, int from)
+    internal static int FirstSentenceEnd(string text, int from)
     {
         // Stops before the final character, so a terminator at the very end never counts.
         for (var i = from; i < text.Length - 1; i++)

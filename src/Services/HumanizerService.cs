@@ -1,9 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -58,12 +56,7 @@ public sealed class HumanizerService
             ["quality"] = settings.StealthGptQualityMode,
             ["text"] = text,
         };
-        using var request = new HttpRequestMessage(HttpMethod.Post, settings.ProxyBaseUrl.Trim().TrimEnd('/') + "/v1/humanize")
-        {
-            Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
-        };
-        if (!string.IsNullOrWhiteSpace(settings.ProxyToken))
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.ProxyToken.Trim());
+        using var request = OpenAiService.ServerRequest(settings.ProxyBaseUrl, settings.ProxyToken, "/v1/humanize", body);
 
         using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
@@ -117,12 +110,8 @@ public sealed class HumanizerService
         OpenAiService.PingAsync(_http, settings.IsReady ? settings.ProxyBaseUrl : null);
 
     /// <summary>Keeps the connection warm for a session, reading the settings afresh on each ping.</summary>
-    public void StartKeepAlive(Func<HumanizerSettings> settings)
-    {
-        var every = OpenAiService.KeepAliveEvery;
-        var timer = new Timer(_ => _ = WarmUpAsync(settings()), null, every, every);
-        Interlocked.Exchange(ref _keepAlive, timer)?.Dispose();
-    }
+    public void StartKeepAlive(Func<HumanizerSettings> settings) =>
+        OpenAiService.StartPinging(ref _keepAlive, () => WarmUpAsync(settings()));
 
     public void StopKeepAlive() => Interlocked.Exchange(ref _keepAlive, null)?.Dispose();
 }

@@ -42,9 +42,6 @@ public sealed class LocalSpeechModel
     // The speech model proper; the voice model is optional (only voice setup needs it).
     private static readonly IReadOnlyList<ModelFile> SpeechFiles = Files.Where(f => f.Name != VoiceModelName).ToList();
 
-    // A connection that sends nothing for this long is given up on, rather than hanging the download forever.
-    private static readonly TimeSpan StallTimeout = TimeSpan.FromSeconds(60);
-
     private readonly string _dir;
     private readonly string _olderDir;
     private readonly string _bundledDir;
@@ -150,10 +147,6 @@ public sealed class LocalSpeechModel
         {
             error = "Download cancelled.";
         }
-        catch (OperationCanceledException)
-        {
-            error = $"Download failed: the server sent nothing for {StallTimeout.TotalSeconds:0} seconds.";
-        }
         catch (Exception ex)
         {
             error = "Download failed: " + ex.Message;
@@ -176,20 +169,10 @@ public sealed class LocalSpeechModel
         var part = target + ".part";
         long offset = File.Exists(part) ? new FileInfo(part).Length : 0;
 
-        using var stall = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        stall.CancelAfter(StallTimeout);
         using var request = new HttpRequestMessage(HttpMethod.Get, _baseUrl is null ? file.Url : _baseUrl + file.Name);
         if (offset > 0) request.Headers.Range = new RangeHeaderValue(offset, null);
-        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, stall.Token)
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct)
                                         .ConfigureAwait(false);
-
-        // The partial file is longer than the server's: it is not a start of that file, so it starts over.
-        if (offset > 0 && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
-        {
-            File.Delete(part);
-            await FetchAsync(file, progress, ct).ConfigureAwait(false);
-            return;
-        }
         response.EnsureSuccessStatusCode();
 
         // A server that ignores the range sends the whole file (200): the partial one is then written afresh.
@@ -199,17 +182,16 @@ public sealed class LocalSpeechModel
                      ?? (response.Content.Headers.ContentLength is { } rest ? offset + rest : file.Size);
 
         await using (var output = new FileStream(part, resumed ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
-        await using (var input = await response.Content.ReadAsStreamAsync(stall.Token).ConfigureAwait(false))
+        await using (var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
         {
             var buffer = new byte[81920];
             var got = offset;
             progress(got, length);
             int read;
-            while ((read = await input.ReadAsync(buffer, stall.Token).ConfigureAwait(false)) > 0)
+            while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
             {
-                await output.WriteAsync(buffer.AsMemory(0, read), stall.Token).ConfigureAwait(false);
+                await output.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
                 got += read;
-                stall.CancelAfter(StallTimeout);
                 progress(got, length);
             }
         }

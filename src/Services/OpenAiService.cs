@@ -51,7 +51,7 @@ public sealed class OpenAiService
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     // Servers drop a connection left idle for about a minute, so a ping this often keeps one warm.
-    internal static readonly TimeSpan KeepAliveEvery = TimeSpan.FromSeconds(25);
+    private static readonly TimeSpan KeepAliveEvery = TimeSpan.FromSeconds(25);
 
     // The config only sets flags: a slow server must not hold them up for long.
     private static readonly TimeSpan ConfigTimeout = TimeSpan.FromSeconds(10);
@@ -268,13 +268,16 @@ public sealed class OpenAiService
         PingAsync(_http, settings.ProxyConfigured ? settings.ProxyBaseUrl : null);
 
     /// <summary>Keeps the connection warm for a session, reading the settings afresh on each ping.</summary>
-    public void StartKeepAlive(Func<OpenAiSettings> settings)
-    {
-        var timer = new Timer(_ => _ = WarmUpAsync(settings()), null, KeepAliveEvery, KeepAliveEvery);
-        Interlocked.Exchange(ref _keepAlive, timer)?.Dispose();
-    }
+    public void StartKeepAlive(Func<OpenAiSettings> settings) => StartPinging(ref _keepAlive, () => WarmUpAsync(settings()));
 
     public void StopKeepAlive() => Interlocked.Exchange(ref _keepAlive, null)?.Dispose();
+
+    /// <summary>Puts a timer that runs <paramref name="ping"/> every <see cref="KeepAliveEvery"/> in <paramref name="slot"/>, ending the one before.</summary>
+    internal static void StartPinging(ref Timer? slot, Func<Task> ping)
+    {
+        var timer = new Timer(_ => _ = ping(), null, KeepAliveEvery, KeepAliveEvery);
+        Interlocked.Exchange(ref slot, timer)?.Dispose();
+    }
 
     /// <summary>A HEAD request to the server's root, whatever it answers; nothing when no server is set.</summary>
     internal static async Task PingAsync(HttpClient http, string? baseUrl)
@@ -310,16 +313,15 @@ public sealed class OpenAiService
     public static string? FirstSentence(string? text, int minChars)
     {
         var s = (text ?? "").TrimStart();
-        for (var i = 0; i < s.Length - 1; i++)
+        var end = 0;
+        while (true)
         {
-            if (s[i] is not ('.' or '!' or '?')) continue;
-            var end = i + 1;
-            while (end < s.Length && s[end] is '.' or '!' or '?' or '"' or '\'' or ')' or ']' or '”' or '’') end++;
+            var next = HumanizePipeline.FirstSentenceEnd(s, end);
+            if (next == end) return null;
             // A short first sentence ("Sure.") runs on to the next end, so the piece is worth sending.
-            if (end < s.Length && char.IsWhiteSpace(s[end]) && end >= minChars) return s[..end];
-            i = end - 1;
+            if (next >= minChars) return s[..next];
+            end = next;
         }
-        return null;
     }
 
     /// <summary>Words separated by whitespace; a lone dash or other punctuation is not a word.</summary>
@@ -362,14 +364,20 @@ public sealed class OpenAiService
     private static HttpRequestMessage Request(OpenAiSettings settings, string path, JsonNode? body, string? operation,
         string? sessionId)
     {
-        var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post,
-            settings.ProxyBaseUrl.Trim().TrimEnd('/') + path);
-        // Without a token the request still goes: the config's flags need none, and the rest are
-        // refused by the server with a message worth showing.
-        if (!string.IsNullOrWhiteSpace(settings.ProxyToken))
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.ProxyToken.Trim());
+        var request = ServerRequest(settings.ProxyBaseUrl, settings.ProxyToken, path, body);
         if (operation is not null) request.Headers.Add("X-Operation", operation);
         if (!string.IsNullOrEmpty(sessionId)) request.Headers.Add("X-Session-Id", sessionId);
+        return request;
+    }
+
+    /// <summary>A request to the program's server: a GET without a body, a JSON POST with one.</summary>
+    internal static HttpRequestMessage ServerRequest(string baseUrl, string? token, string path, JsonNode? body)
+    {
+        var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, baseUrl.Trim().TrimEnd('/') + path);
+        // Without a token the request still goes: the config's flags need none, and the rest are
+        // refused by the server with a message worth showing.
+        if (!string.IsNullOrWhiteSpace(token))
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Trim());
         if (body is not null) request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         return request;
     }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.RegularExpressions;
 using InterviewCopilot.Models;
 
 namespace InterviewCopilot.Services;
@@ -11,10 +10,6 @@ namespace InterviewCopilot.Services;
 public static class ProgramNameStamp
 {
     public const int Done = 0, CopyFailed = 1, InvalidName = 2;
-
-    // Characters Windows refuses in a file name, and the names it keeps for devices.
-    private static readonly char[] Forbidden = "<>:\"/\\|?*".ToCharArray();
-    private static readonly Regex DeviceName = new(@"^(CON|PRN|AUX|NUL|COM\d|LPT\d)$", RegexOptions.IgnoreCase);
 
     public static int Run(string[] args) => Run(args, Environment.ProcessPath);
 
@@ -48,13 +43,7 @@ public static class ProgramNameStamp
         }
     }
 
-    // The name must come back whole from the file name, which rules out blanks, padding and paths;
-    // Windows drops a trailing dot, so that is refused as well.
+    // The name must come back whole from the file name, which rules out blanks, padding and paths.
     private static bool IsValid(string name, string extension) =>
-        !string.IsNullOrWhiteSpace(name)
-        && name.IndexOfAny(Forbidden) < 0
-        && !name.Any(char.IsControl)
-        && !name.EndsWith('.')
-        && !DeviceName.IsMatch(name)
-        && AppIdentity.FromFile(name + extension) == name;
+        !string.IsNullOrWhiteSpace(name) && AppIdentity.FromFile(name + extension) == name;
 }

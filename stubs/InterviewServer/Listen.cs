@@ -1,6 +1,6 @@
 // Stands in for the Deepgram-style listen socket that /v1/stt/token points the program at (cloud captions):
-// binary audio frames and the text control messages KeepAlive, Finalize and CloseStream come in, Results
-// messages go out. Speech is not recognised: each final names how much audio it settles, worked out from the
+// binary audio frames and the text control messages KeepAlive and Finalize come in, Results messages go
+// out. Speech is not recognised: each final names how much audio it settles, worked out from the
 // bytes received.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
@@ -51,15 +51,14 @@ internal static class Listen
                 var type = TypeOf(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
                 message.SetLength(0);
 
-                // Finalize settles the audio since the last final; CloseStream settles what is left, then ends.
-                // KeepAlive, like anything else, only keeps the stream open.
-                if (type == "Finalize" || (type == "CloseStream" && received > settled))
+                // Finalize settles the audio since the last final; KeepAlive, like anything else, only keeps
+                // the stream open.
+                if (type == "Finalize")
                 {
                     await ws.SendAsync(Encoding.UTF8.GetBytes(Final(settled, received, bytesPerSecond)),
                         WebSocketMessageType.Text, endOfMessage: true, ct);
                     settled = received;
                 }
-                if (type == "CloseStream") break;
             }
             await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, ct);
         }

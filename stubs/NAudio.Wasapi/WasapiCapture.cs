@@ -3,7 +3,6 @@
 // variable INTERVIEWCOPILOT_AUDIO_WAV names, played once at its own pace and in its own format, after which the
 // device stays open and quiet. With no file named, or one that can't be read, the device fails the way the
 // real one reports it: RecordingStopped with the exception.
-using System.Diagnostics;
 using NAudio.Wave;
 
 namespace NAudio.CoreAudioApi;
@@ -38,7 +37,6 @@ public class WasapiCapture : IWaveIn
 
     public void StartRecording()
     {
-        if (_thread is not null) throw new InvalidOperationException("Previous recording still in progress");
         _stopping = false;
         _thread = new Thread(Play) { IsBackground = true, Name = "audio device stand-in" };
         _thread.Start();
@@ -62,17 +60,14 @@ public class WasapiCapture : IWaveIn
                 throw new IOException($"No audio device (set {WavVariable} to a WAV file to play as its sound).");
             using var reader = new WaveFileReader(_path);
             var format = reader.WaveFormat;
-            // 50 ms packets, whole frames, delivered no faster than they would be heard.
+            // 50 ms packets, whole frames, each followed by its own length of time, as a device hears them: a
+            // stall delays what comes next but never bunches it up, so a pause in the sound stays a pause.
             var buffer = new byte[Math.Max(format.BlockAlign, format.AverageBytesPerSecond / 20 / format.BlockAlign * format.BlockAlign)];
-            var clock = Stopwatch.StartNew();
-            long delivered = 0;
             int read;
             while (!_stopping && (read = reader.Read(buffer, 0, buffer.Length)) > 0)
             {
                 DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, read));
-                delivered += read;
-                var ahead = TimeSpan.FromSeconds(delivered / (double)format.AverageBytesPerSecond) - clock.Elapsed;
-                if (ahead > TimeSpan.Zero) Thread.Sleep(ahead);
+                Thread.Sleep(TimeSpan.FromSeconds(read / (double)format.AverageBytesPerSecond));
             }
             while (!_stopping) Thread.Sleep(20);
         }

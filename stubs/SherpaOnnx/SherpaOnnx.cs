@@ -236,8 +236,6 @@ public sealed class SpeakerEmbeddingExtractor
 
     public SpeakerEmbeddingExtractor(SpeakerEmbeddingExtractorConfig config) => ModelFile.Require(config.Model);
 
-    public int Dim => Bins;
-
     public OnlineStream CreateStream() => new();
 
     public float[] Compute(OnlineStream stream)

@@ -9,14 +9,9 @@ public sealed class SpeechSynthesizer : IDisposable
 {
     private const int SampleRate = 16000;
     private Stream? _output;
-    private int _rate;
 
     /// <summary>The speaking rate, -10 (slowest, a third of normal speed) to 10 (three times as fast).</summary>
-    public int Rate
-    {
-        get => _rate;
-        set => _rate = value is >= -10 and <= 10 ? value : throw new ArgumentOutOfRangeException(nameof(value));
-    }
+    public int Rate { get; set; }
 
     public void SetOutputToWaveStream(Stream audioDestination) => _output = audioDestination;
 
@@ -25,7 +20,7 @@ public sealed class SpeechSynthesizer : IDisposable
     public void Speak(string textToSpeak)
     {
         if (_output is null) return;
-        var speed = Math.Pow(3, _rate / 10.0);
+        var speed = Math.Pow(3, Rate / 10.0);
         var samples = new List<short>();
         foreach (var word in textToSpeak.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
         {

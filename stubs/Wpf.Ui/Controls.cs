@@ -28,7 +28,7 @@ public class FluentWindow : Window
     }
 }
 
-public enum MessageBoxResult { None, Primary, Secondary }
+public enum MessageBoxResult { None }
 
 /// <summary>A message window with one close button, shown without blocking the caller.</summary>
 public class MessageBox : FluentWindow
@@ -43,9 +43,9 @@ public class MessageBox : FluentWindow
         ResizeMode = ResizeMode.NoResize;
     }
 
-    /// <summary>Shows the message (text wrapped, close button under it) and completes when the window
-    /// closes: None for the close button or the window's own close.</summary>
-    public Task<MessageBoxResult> ShowDialogAsync(bool showAsDialog = true, CancellationToken cancellationToken = default)
+    /// <summary>Shows the message as a dialog (text wrapped, close button under it) and completes when the
+    /// window closes: None for the close button or the window's own close.</summary>
+    public Task<MessageBoxResult> ShowDialogAsync()
     {
         var done = new TaskCompletionSource<MessageBoxResult>();
         var close = new Button { Content = CloseButtonText, IsCancel = true, IsDefault = true, MinWidth = 80, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
@@ -56,11 +56,7 @@ public class MessageBox : FluentWindow
         panel.Children.Add(close);
         Content = panel;
         Closed += (_, _) => done.TrySetResult(MessageBoxResult.None);
-        cancellationToken.Register(() => Dispatcher.BeginInvoke(Close));
-        if (showAsDialog)
-            Dispatcher.BeginInvoke(() => ShowDialog());
-        else
-            Show();
+        Dispatcher.BeginInvoke(() => ShowDialog());
         return done.Task;
     }
 }

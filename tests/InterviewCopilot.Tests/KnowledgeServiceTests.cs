@@ -40,7 +40,7 @@ public sealed class KnowledgeServiceTests : IDisposable
                 using (var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
                     doc.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text(text)))));
                 break;
-            case ".html" or ".htm":
+            case ".html":
                 File.WriteAllText(path, $"<html><head><style>p {{ color: red }}</style><script>var secret = 1;</script></head><body><p>{text} &amp; co</p></body></html>");
                 break;
             default:
@@ -52,9 +52,7 @@ public sealed class KnowledgeServiceTests : IDisposable
 
     [Theory]
     [InlineData("notes.txt")]
-    [InlineData("notes.md")]
     [InlineData("notes.html")]
-    [InlineData("notes.htm")]
     [InlineData("notes.pdf")]
     [InlineData("notes.docx")]
     public void Each_supported_type_is_added_as_its_plain_text(string name)

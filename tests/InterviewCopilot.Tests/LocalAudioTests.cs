@@ -26,7 +26,7 @@ public sealed class LocalAudioTests : IDisposable
         var voice = new Voiceprint(_kit.Dir, model);
         voice.Enroll(SpeechKit.Tones((220, 2)));
         // What the device hears: the user's voice, a pause, then the other person's.
-        Device(_kit.Wav(WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), (0, 0.3), (220, 0.8), (0, 0.7), (700, 1.2), (0, 0.4)));
+        Device(_kit.Wav(WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), (0, 0.3), (220, 0.8), (0, 1.5), (700, 1.2), (0, 0.4)));
         var settings = new CaptionSettings { Input = AudioInput.Microphone, SilenceFlushMs = 300, PollMs = 100 };
         var lines = new ConcurrentQueue<TranscriptLine>();
         var statuses = new ConcurrentQueue<(ServiceStatus, string)>();

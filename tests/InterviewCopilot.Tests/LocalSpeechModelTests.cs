@@ -196,14 +196,12 @@ public sealed class LocalSpeechModelTests : IDisposable
     public void Files_shipped_beside_the_program_are_used_in_place()
     {
         var model = _kit.Model();
-        Assert.False(model.IsInstalled);
         var bundled = Path.Combine(_kit.Bundled, "sherpa-onnx-nemo-parakeet-tdt-0.6b-v3-int8");
         Directory.CreateDirectory(bundled);
         foreach (var file in LocalSpeechModel.Files.SkipLast(1)) File.WriteAllText(Path.Combine(bundled, file.Name), "x");
 
-        Assert.True(model is { IsInstalled: true, IsBundled: true, HasVoiceModel: false });
+        Assert.True(model.IsInstalled);
         Assert.Equal(Path.Combine(bundled, "tokens.txt"), model.PathOf("tokens.txt"));
-        Assert.StartsWith(Path.Combine(_kit.Models, "sherpa-onnx-nemo-parakeet-tdt-0.6b-v3-int8"), model.VoiceModelPath);
     }
 
     public void Dispose()

@@ -135,7 +135,6 @@ public sealed class PracticeTests(ServerFixture fx) : IClassFixture<ServerFixtur
     [InlineData("", "Backend role.", "", false, "Enter your server URL and access token in Settings")]
     [InlineData("test-token", "", " ", true, "Fill in About you and About this session")]
     [InlineData("test-token", "", "Platform team.", true, "")]
-    [InlineData("test-token", "Backend role.", "", true, "")]
     public async Task TheNoticeWarnsOfMissingContextButOnlyAMissingServerStopsThePack(string token, string background,
         string context, bool ready, string notice)
     {

@@ -35,9 +35,6 @@ public sealed class ProgramNameStampTests : IDisposable
     [InlineData("  ")]
     [InlineData(" Padded")]
     [InlineData("sub/dir")]
-    [InlineData("a:b")]
-    [InlineData("Dotted.")]
-    [InlineData("nul")]
     public void InvalidNameWritesNothing(string? name)
     {
         string[] args = name is null ? ["--stamp-name"] : ["--stamp-name", name];

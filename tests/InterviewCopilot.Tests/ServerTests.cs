@@ -40,9 +40,6 @@ public sealed class ServerTests(ServerFixture fx) : IClassFixture<ServerFixture>
         foreach (var sent in new[] { "risky change", "Kubernetes", "on-call", "Canary", "1 screenshot", "long answer", "meeting" })
             Assert.Contains(sent, answer);
 
-        var cut = await ai.GenerateAsync(Ai, reference, lines, "And then?", CancellationToken.None, maxTokens: 5);
-        Assert.Equal((5, "length"), (OpenAiService.CountWords(cut), ai.LastFinishReason));
-
         using var cts = new CancellationTokenSource();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             ai.GenerateAsync(Ai, reference, lines, "And then?", cts.Token, onPartial: _ => cts.Cancel()));
@@ -157,14 +154,9 @@ public sealed class ServerTests(ServerFixture fx) : IClassFixture<ServerFixture>
         Assert.Equal(expected, OpenAiService.FirstSentence(text, minChars));
 
     [Fact]
-    public void WordsRestAndTruncationNotesFollowTheirRules()
+    public void TheRestAfterTheFirstSentenceIsTheWholeAnswerWhenItStartsOtherwise()
     {
-        Assert.Equal([3, 2, 0], new[] { "one two  three", "a — b", "" }.Select(OpenAiService.CountWords));
         Assert.Equal("Then the rest.", HumanizerService.RestAfter("First one. Then the rest.", "First one."));
-        Assert.Equal("Whole answer.", HumanizerService.RestAfter(" Whole answer. ", null));
         Assert.Equal("Whole answer.", HumanizerService.RestAfter("Whole answer.", "Another start."));
-        Assert.Equal("", OpenAiService.TruncationNote("stop"));
-        Assert.Equal("", OpenAiService.TruncationNote(null));
-        Assert.Contains("length limit", OpenAiService.TruncationNote("length"));
     }
 }

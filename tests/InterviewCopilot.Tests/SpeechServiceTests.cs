@@ -13,26 +13,20 @@ public sealed class SpeechServiceTests
     }
 
     [Fact]
-    public async Task Speaks_the_answer_into_a_wav_slower_when_asked()
+    public async Task Speaks_the_answer_into_a_wav()
     {
         var speech = new SpeechService();
-        const string text = "I would start by measuring where the time actually goes.";
 
-        var normal = await speech.SynthesizeAsync(text, slow: false, default);
-        var slow = await speech.SynthesizeAsync(text, slow: true, default);
+        var answer = await speech.SynthesizeAsync("I would start by measuring where the time actually goes.", slow: false, default);
 
-        Assert.Equal(("audio/wav", "answer.wav", false), (normal.Mime, normal.FileName, normal.IsVoiceNote));
-        Assert.True(Length(normal.Data) > TimeSpan.FromSeconds(1));
-        Assert.True(Length(slow.Data) > Length(normal.Data));
-        Assert.Equal(SpeechService.EstimateDuration(text, 1.0), normal.DurationSeconds);
-        Assert.Equal(SpeechService.EstimateDuration(text, 0.8), slow.DurationSeconds);
+        Assert.Equal(("audio/wav", "answer.wav", false), (answer.Mime, answer.FileName, answer.IsVoiceNote));
+        Assert.True(Length(answer.Data) > TimeSpan.FromSeconds(1));
         await Assert.ThrowsAsync<ArgumentException>(() => speech.SynthesizeAsync("  ", false, default));
     }
 
     [Theory]
     [InlineData("", 1.0, 1)]
     [InlineData("one two three four five six seven eight nine ten eleven twelve thirteen", 1.0, 5)]
-    [InlineData("one two three four five six seven eight nine ten eleven twelve thirteen", 0.8, 6)]
     [InlineData("one two three four five six seven eight nine ten eleven twelve thirteen", 0.1, 10)] // at least half speed
     public void EstimateDuration_follows_the_words_and_the_speed(string text, double speed, int seconds)
         => Assert.Equal(seconds, SpeechService.EstimateDuration(text, speed));

@@ -142,19 +142,6 @@ public sealed class TelegramServiceTests : IDisposable
     }
 
     [Fact]
-    public void SplitMessage_FallsBackToSpaces_ThenToTheLimit_WithoutSplittingASurrogatePair()
-    {
-        var max = TelegramService.MaxMessageLength;
-        var words = new string('w', max - 10) + " " + new string('x', 20);
-        Assert.Equal([max - 9, 20], TelegramService.SplitMessage(words).Select(p => p.Length));
-
-        var emoji = new string('a', max - 1) + "😀" + "b";
-        Assert.Equal([max - 1, 3], TelegramService.SplitMessage(emoji).Select(p => p.Length));
-
-        Assert.Empty(TelegramService.SplitMessage(""));
-    }
-
-    [Fact]
     public async Task Send_FindsTheChatWithoutAListingFirst_AndRefusesOneThatHasGone()
     {
         _tg.SelectedPeerId = 7;
