@@ -1,4 +1,4 @@
-// Stands in for WPF-UI's controls: the text box with a placeholder, the window and the message box.
+// Stands in for WPF-UI's controls: the text box with a placeholder, the window, its title bar and the message box.
 using System.Windows;
 using System.Windows.Controls;
 using Wpf.Ui.Markup;
@@ -26,6 +26,23 @@ public class FluentWindow : Window
         SetResourceReference(BackgroundProperty, ThemesDictionary.BackgroundKey);
         SetResourceReference(ForegroundProperty, ThemesDictionary.ForegroundKey);
     }
+}
+
+/// <summary>The bar a window draws in place of the native caption. The stand-in window keeps its native
+/// caption, so this bar only holds what the XAML sets and draws nothing.</summary>
+public class TitleBar : Control
+{
+    public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
+        nameof(Title), typeof(string), typeof(TitleBar), new PropertyMetadata(""));
+
+    public string Title
+    {
+        get => (string)GetValue(TitleProperty);
+        set => SetValue(TitleProperty, value);
+    }
+
+    public bool ShowMinimize { get; set; } = true;
+    public bool ShowMaximize { get; set; } = true;
 }
 
 public enum MessageBoxResult { None }
