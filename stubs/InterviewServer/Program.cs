@@ -12,6 +12,7 @@ namespace InterviewServer;
 /// <summary>
 /// The one account the stand-in serves. It starts unpaid (no interviews, no code reviews, no free
 /// answers) with the administrator's flags on; only code in the same process, a test, changes it.
+/// The chat endpoint uses its credits up (see <c>Charge</c>).
 /// </summary>
 public sealed class Account
 {
@@ -63,12 +64,14 @@ public static class Program
         var app = builder.Build();
         // The captions tokens issued so far: the listen socket opens for these only.
         var issued = new ConcurrentDictionary<string, byte>();
+        // The sessions whose interview is paid for: their later answers cost nothing more.
+        var paidSessions = new HashSet<string>();
         app.UseWebSockets();
         app.MapMethods("/", ["GET", "HEAD"], () => "InterviewServer stand-in");
-        app.MapGet("/v1/config", (HttpRequest request) => Config(request, account));
+        app.MapGet("/v1/config", (HttpRequest request) => Config(request, account, app.Configuration));
         app.MapPost("/v1/stt/token", (HttpRequest request) => SttTokenAsync(request, account, issued));
         app.Map("/v1/listen", (HttpContext http) => Listen.RunAsync(http, issued, app.Lifetime.ApplicationStopping));
-        app.MapPost("/v1/chat/completions", (HttpContext http) => ChatAsync(http));
+        app.MapPost("/v1/chat/completions", (HttpContext http) => ChatAsync(http, account, paidSessions));
         app.MapPost("/v1/humanize", (HttpRequest request) => HumanizeAsync(request));
         return app;
     }
@@ -85,7 +88,7 @@ public static class Program
 
     private const string NoToken = "No server token was sent: set it in Settings.";
 
-    private static IResult Config(HttpRequest request, Account account)
+    private static IResult Config(HttpRequest request, Account account, IConfiguration release)
     {
         var config = new Dictionary<string, object?>
         {
@@ -95,9 +98,11 @@ public static class Program
             ["practice"] = account.Practice,
             ["cloudCaptions"] = account.CloudCaptions,
             ["contextBudget"] = account.ContextBudget,
-            // The newest release is the one asking, so no update is offered.
-            ["latestVersion"] = request.Headers["X-App-Version"].FirstOrDefault(),
-            ["updateRequired"] = false,
+            // A release named at the start (--LatestVersion, --DownloadUrl, --UpdateRequired) is offered;
+            // without one the newest release is the one asking, so no update is offered.
+            ["latestVersion"] = release["LatestVersion"] ?? request.Headers["X-App-Version"].FirstOrDefault(),
+            ["downloadUrl"] = release["DownloadUrl"],
+            ["updateRequired"] = release.GetValue<bool>("UpdateRequired"),
         };
         // Credits belong to an account, and only a token names one.
         if (Bearer(request) is not null)
@@ -125,11 +130,47 @@ public static class Program
         });
     }
 
-    private static async Task ChatAsync(HttpContext http)
+    /// <summary>
+    /// Takes what a request costs from the account, or says why it can't: a code review costs a code
+    /// review; an answer costs one of today's free answers while there are any, else its session's
+    /// interview, paid once for the whole session. Summaries, digests, questions and hard words are free.
+    /// </summary>
+    private static string? Charge(HttpRequest request, Account account, HashSet<string> paidSessions)
+    {
+        var operation = request.Headers["X-Operation"].ToString();
+        var session = request.Headers["X-Session-Id"].ToString();
+        lock (account)
+        {
+            if (operation == "code-review")
+            {
+                if (account.CodeReviewsRemaining <= 0) return "No code reviews left on this account.";
+                account.CodeReviewsRemaining--;
+            }
+            else if (operation == "answer" && !paidSessions.Contains(session))
+            {
+                if (account.FreeAnswersLeftToday > 0) account.FreeAnswersLeftToday--;
+                else if (account.InterviewsRemaining <= 0) return "No interviews or free answers left on this account.";
+                else
+                {
+                    account.InterviewsRemaining--;
+                    // An answer with no session is a session of its own.
+                    if (session.Length > 0) paidSessions.Add(session);
+                }
+            }
+        }
+        return null;
+    }
+
+    private static async Task ChatAsync(HttpContext http, Account account, HashSet<string> paidSessions)
     {
         if (Bearer(http.Request) is null)
         {
             await Refuse(401, NoToken).ExecuteAsync(http);
+            return;
+        }
+        if (Charge(http.Request, account, paidSessions) is { } refusal)
+        {
+            await Refuse(402, refusal).ExecuteAsync(http);
             return;
         }
         var body = await JsonNode.ParseAsync(http.Request.Body) ?? new JsonObject();

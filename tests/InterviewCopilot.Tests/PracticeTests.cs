@@ -28,6 +28,8 @@ public sealed class PracticeTests(ServerFixture fx) : IClassFixture<ServerFixtur
     private async Task<PracticeViewModel> NewPracticeAsync(string token = "test-token", string background = "Backend role: Kafka streaming, Postgres tuning, Terraform modules.",
         string context = "", bool login = true)
     {
+        // A pack's answers share one session, so one interview pays for a run.
+        fx.Server.Account.InterviewsRemaining = 1;
         var settings = new SettingsService(DataDir);
         settings.Load();
         settings.Settings.OpenAi.ProxyBaseUrl = fx.Server.BaseUrl;

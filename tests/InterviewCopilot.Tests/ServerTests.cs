@@ -27,6 +27,8 @@ public sealed class ServerTests(ServerFixture fx) : IClassFixture<ServerFixture>
         var reference = new ReferenceData { Background = "Platform engineer who ran Kubernetes clusters at Acme." };
         TranscriptLine[] lines = [new(DateTime.Now, "Thanks for joining."), new(DateTime.Now, "Glad to be here.", TranscriptKind.Answer)];
         var partials = new List<string>();
+        // The account pays for the two answers asked here.
+        fx.Server.Account.FreeAnswersLeftToday = 2;
 
         var answer = await ai.GenerateAsync(Ai, reference, lines, "How do you roll out a risky change?", CancellationToken.None,
             "They asked about on-call.", partials.Add, "Canary releases halved our incidents.", [new byte[] { 1, 2, 3 }],
