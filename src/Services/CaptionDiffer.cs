@@ -55,6 +55,7 @@ public sealed class CaptionDiffer
     private string? _last;            // line most recently written out
     private string _lastN = "";       // ... normalized
     private bool _lastCommitted;      // written out (not just taken from the first snapshot)
+    private bool _lastFlushed;        // written out from the pending tail, not yet seen in the base
     private readonly List<(string n, DateTime at)> _recent = new();
 
     public CaptionDiffer() : this(() => DateTime.UtcNow) { }
@@ -159,8 +160,9 @@ public sealed class CaptionDiffer
             }
 
             // The old base before start still ends with the last line, so that line is unchanged.
-            // The first new sentence is then a new line even if it looks similar.
-            bool zoomedFirst = _last != null && !mergeFirst
+            // The first new sentence is then a new line even if it looks similar. A line flushed
+            // from the tail is not in the old base: its words there are an earlier sentence.
+            bool zoomedFirst = _last != null && !mergeFirst && !_lastFlushed
                                && Normalize(curFinal[..Math.Min(start, curFinal.Length)]).n
                                    .EndsWith(_lastN, StringComparison.Ordinal);
 
@@ -177,6 +179,8 @@ public sealed class CaptionDiffer
                     }
                     else if (SameSentence(_lastN, n))           // the last line again
                     {
+                        // The last line now stands in the base, flushed or not.
+                        _lastFlushed = false;
                         // A last line taken from the first snapshot is never amended, and its
                         // repeat is never written out.
                         if (!_lastCommitted || !ShouldAmend(_last, _lastN, s, n))
@@ -245,6 +249,7 @@ public sealed class CaptionDiffer
         // Committed, so a later revision of these words by the transcriber comes back as an
         // amendment.
         SetLast(text, committed: true);
+        _lastFlushed = true;
         Remember(_lastN);
         return text;
     }
@@ -255,6 +260,7 @@ public sealed class CaptionDiffer
         _last = text;
         _lastN = Normalize(text).n;
         _lastCommitted = committed;
+        _lastFlushed = false;
     }
 
     /// <summary>

@@ -61,6 +61,18 @@ public sealed class SnapshotCaptionSourceTests
     }
 
     [Fact]
+    public void A_sentence_said_again_after_each_pause_is_written_once_each_time()
+    {
+        var s = new FedSource();
+        s.Feed("");
+        // Each pause flushes the tail; the next read settles that same sentence into the base.
+        foreach (var text in new[] { "Yes.", "Yes. Yes.", "Yes. Yes. Yes." })
+            s.Feed(text, silenceFlushMs: 0);
+
+        Assert.Equal(["Caption: Yes.", "Caption: Yes.", "Caption: Yes."], s.Log);
+    }
+
+    [Fact]
     public void Own_words_follow_the_pending_captions_as_spoken_and_captions_start_afresh()
     {
         var s = new FedSource();
