@@ -40,10 +40,11 @@ public static class AnswerSizer
 
     /// <summary>
     /// Word keeps '#', '.' and '+' inside a token, so "c#" and "node.js" reach the set whole.
-    /// Punctuation is trimmed from both ends so a sentence-final "redis?" still matches "redis".
+    /// Punctuation is trimmed from the end so a sentence-final "redis?" still matches "redis",
+    /// and a leading dot stays, so ".net" matches too.
     /// </summary>
     private static bool HasTechWord(string text) =>
-        Word.Matches(text).Any(m => TechWords.Contains(m.Value.Trim('.', ',', '?', '!', ':', ';')));
+        Word.Matches(text).Any(m => TechWords.Contains(m.Value.TrimEnd('.', ',', '?', '!', ':', ';')));
 
     /// <summary>Decides the length of a question deterministically — no randomness, no contact with the model.</summary>
     public static AnswerLength Classify(string question)

@@ -26,7 +26,6 @@ public sealed class CaptionDiffer
 {
     /// <summary>sentence-ending marks</summary>
     private const string Term = ".!?。！？";
-    private static readonly char[] TermChars = Term.ToCharArray();
 
     /// <summary>spaces and sentence marks at the start (not part of the words)</summary>
     private static readonly Regex LeadingJunk = new(@"^[\s.!?。！？]+", RegexOptions.Compiled);
@@ -150,9 +149,10 @@ public sealed class CaptionDiffer
             {
                 // the new text starts mid-sentence: take that whole sentence as the
                 // first new one
-                int prevEnd = curFinal.LastIndexOfAny(TermChars, start - 1) + 1;
-                int end = curFinal.IndexOfAny(TermChars, start);
-                string rest = end < 0 ? curFinal[prevEnd..] : curFinal[prevEnd..(end + 1)];
+                int prevEnd = LastSentenceEnd(curFinal, start - 1) + 1;
+                int end = start;
+                while (end < curFinal.Length && !EndsSentence(curFinal, end)) end++;
+                string rest = end == curFinal.Length ? curFinal[prevEnd..] : curFinal[prevEnd..(end + 1)];
                 // The whole sentence replaces the first piece of the delta, and its wraps are
                 // joined with spaces as SplitSentences does.
                 ss[0] = MidSentenceBreak.Replace(LeadingJunk.Replace(rest, ""), " ").Trim();
@@ -271,7 +271,7 @@ public sealed class CaptionDiffer
     internal static string GetFinalPart(string text)
     {
         if (string.IsNullOrEmpty(text)) return "";
-        int last = text.LastIndexOfAny(TermChars);
+        int last = LastSentenceEnd(text, text.Length - 1);
         if (last < 0) return "";
         // Only letters or digits count as words, so trailing spaces or quotes after the last mark
         // leave that sentence pending.
@@ -286,8 +286,24 @@ public sealed class CaptionDiffer
         while (end >= 0 && (Term.IndexOf(text[end]) >= 0 || char.IsWhiteSpace(text[end])))
             end--;
         if (end < 0) return "";                               // only marks so far
-        int prev = text.LastIndexOfAny(TermChars, end);
+        int prev = LastSentenceEnd(text, end);
         return prev >= 0 ? text[..(prev + 1)] : "";
+    }
+
+    /// <summary>
+    /// whether text[i] ends a sentence: the last mark of a run ("...", "?!") does, unless it is a
+    /// dot, ! or ? with a letter or digit right after it, inside a number or name (2.5, node.js)
+    /// </summary>
+    private static bool EndsSentence(string text, int i) =>
+        Term.IndexOf(text[i]) >= 0
+        && (i + 1 == text.Length || Term.IndexOf(text[i + 1]) < 0
+            && (text[i] is not ('.' or '!' or '?') || !char.IsLetterOrDigit(text[i + 1])));
+
+    /// <summary>the last index at or before <paramref name="from"/> where a sentence ends, or -1</summary>
+    private static int LastSentenceEnd(string text, int from)
+    {
+        while (from >= 0 && !EndsSentence(text, from)) from--;
+        return from;
     }
 
     private static bool HasContent(string text, int from)
@@ -309,7 +325,7 @@ public sealed class CaptionDiffer
     {
         for (int p = i - 1; p >= 0; p--)
             if (!char.IsWhiteSpace(text[p]))
-                return Term.IndexOf(text[p]) >= 0;
+                return EndsSentence(text, p);
         // The start of the text counts as a sentence boundary.
         return true;
     }
@@ -473,7 +489,7 @@ public sealed class CaptionDiffer
                     int matched = Math.Min(idx + begin.Length + 24, cur.Length) - 1;
                     int after = curMap[matched] + 1;                        // match + skipped part
                     // start at the sentence start when it is close by
-                    int zoomed = after > 0 ? curFinal.LastIndexOfAny(TermChars, after - 1) : -1;
+                    int zoomed = after > 0 ? LastSentenceEnd(curFinal, after - 1) : -1;
                     // Moving back to a sentence start may bring back a sentence already written.
                     // truncated lets the duplicate check drop it.
                     start = zoomed >= 0 && after - zoomed <= 200 ? zoomed + 1 : after;

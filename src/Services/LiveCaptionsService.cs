@@ -41,8 +41,8 @@ public sealed class LiveCaptionsService : SnapshotCaptionSource
         if (_thread is null) return;
         _cts?.Cancel();
         // The join is bounded at 2 s; the loop waits on the token's handle, so cancellation wakes
-        // it without waiting out a full poll.
-        _thread.Join(2000);
+        // it without waiting out a full poll. The source is disposed only once the loop has ended.
+        if (_thread.Join(2000)) _cts?.Dispose();
         _thread = null;
         _cts = null;
         FinishStopped("Stopped");

@@ -742,7 +742,9 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var summary = await _openAi.SummarizeAsync(
                 _settings.Settings.OpenAi, _context.Summary, lines, CancellationToken.None, _recorder.Current?.SessionId);
-            if (!string.IsNullOrWhiteSpace(summary))
+            // A transcript cleared meanwhile no longer holds these lines, and its reset context
+            // keeps no summary of them.
+            if (!string.IsNullOrWhiteSpace(summary) && Transcript.Contains(lines[^1]))
             {
                 _context.Summary = summary;
                 _context.CoveredCount = selection.SummarizeUpTo;
@@ -1270,8 +1272,9 @@ public sealed partial class MainViewModel : ObservableObject
                 sessionId: _recorder.Current?.SessionId);
             streamFinished = true;
 
-            if (cts.IsCancellationRequested)
-                return;
+            // A stop that came as the stream ended is handled as one that ended it, so the
+            // markers and an open follow-up are still delivered.
+            cts.Token.ThrowIfCancellationRequested();
 
             ResponseText = answer;
             generated = true;

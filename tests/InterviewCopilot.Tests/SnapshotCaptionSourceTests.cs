@@ -73,6 +73,21 @@ public sealed class SnapshotCaptionSourceTests
     }
 
     [Fact]
+    public void A_dot_inside_a_number_does_not_end_the_sentence()
+    {
+        var s = new FedSource();
+        s.Feed("");
+        s.Feed("We moved to version 2.5 of");
+        s.Feed("We moved to version 2.5 of the API. Then");
+        // A revised end is amended as the whole sentence, from before the number.
+        s.Feed("We moved to version 2.5 of the API today. Then");
+
+        Assert.Equal([
+            "Caption: We moved to version 2.5 of the API.",
+            "amend: We moved to version 2.5 of the API. -> We moved to version 2.5 of the API today."], s.Log);
+    }
+
+    [Fact]
     public void Own_words_follow_the_pending_captions_as_spoken_and_captions_start_afresh()
     {
         var s = new FedSource();
