@@ -60,7 +60,7 @@ public partial class App : System.Windows.Application
         if (!firstInstance)
         {
             // The window is most likely hidden (the global hotkey hides it), so spell out the recovery instead of assuming it is still visible.
-            var hotkey = Hotkey.Normalize(settingsService.Settings.Display.WindowHotkey, "Ctrl+Alt+H");
+            var hotkey = Hotkey.Normalize(settingsService.Settings.Display.WindowHotkey, DisplaySettings.DefaultWindowHotkey);
             WpfMessageBox.Show($"{AppIdentity.Name} is already running.\n\nIf you can't see its window, it is hidden: press {hotkey} to show it.",
                 AppIdentity.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
             // A mutex this copy never owned must not reach ReleaseMutex in OnExit, which would

@@ -224,7 +224,7 @@ public sealed class DisplaySettings
     public const string DefaultCodeReviewHotkey = "Ctrl+Alt+R";
 
     public static int ClampFontSize(int size) => Math.Clamp(size, MinTranscriptFontSize, MaxTranscriptFontSize);
-    public static int ClampOpacity(int percent) => Math.Clamp(percent, MinWindowOpacity, 100);
+    public static int ClampOpacity(int percent) => Math.Clamp(percent, MinWindowOpacity, MaxWindowOpacity);
     public int TranscriptFontSize { get; set; } = DefaultTranscriptFontSize;
     public int WindowOpacity { get; set; } = DefaultWindowOpacity;
     public string StealthHotkey { get; set; } = DefaultStealthHotkey;

@@ -478,7 +478,7 @@ public sealed class CaptionDiffer
                 const int words = 24;
                 // Example: with 100 letters, letters 28 to 76 (48) are looked up. With 36, it
                 // looks up letters 0 to 12, the least this tries.
-                int from = Math.Max(0, prevNorm - 24 - 48);
+                int from = Math.Max(0, prevNorm - words - 48);
                 int to = prevNorm - words;                        // the last letters may have been revised
                 string begin = prev[from..to];
                 int idx = cur.LastIndexOf(begin, StringComparison.Ordinal);
@@ -486,7 +486,7 @@ public sealed class CaptionDiffer
                 {
                     // The 24 skipped last letters are taken as still present after the match,
                     // capped at the new base's end.
-                    int matched = Math.Min(idx + begin.Length + 24, cur.Length) - 1;
+                    int matched = Math.Min(idx + begin.Length + words, cur.Length) - 1;
                     int after = curMap[matched] + 1;                        // match + skipped part
                     // start at the sentence start when it is close by
                     int zoomed = after > 0 ? LastSentenceEnd(curFinal, after - 1) : -1;

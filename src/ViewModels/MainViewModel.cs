@@ -258,7 +258,7 @@ public sealed partial class MainViewModel : ObservableObject
         : $"{ScreenshotCountText} attached for Code review";
 
     [ObservableProperty]
-    private string _codeReviewHotkeyText = "Ctrl+Alt+R";
+    private string _codeReviewHotkeyText = DisplaySettings.DefaultCodeReviewHotkey;
 
     [ObservableProperty]
     private string _codeReviewAddHotkeyText = "Ctrl+Alt+Shift+R";
@@ -269,12 +269,12 @@ public sealed partial class MainViewModel : ObservableObject
     public bool ShowTranscriptProgress => IsGenerating && !IsAnswerPanelVisible;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(TranscriptLineHeight))]
-    private double _transcriptFontSize = 13;
+    private double _transcriptFontSize = DisplaySettings.DefaultTranscriptFontSize;
 
     public double TranscriptLineHeight => Math.Round(TranscriptFontSize * 1.45);
 
     [ObservableProperty]
-    private double _windowOpacity = 100;
+    private double _windowOpacity = DisplaySettings.DefaultWindowOpacity;
 
     private DispatcherTimer? _opacitySaveTimer;
 
@@ -319,23 +319,23 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void ResetWindowOpacity() => WindowOpacity = 100;
+    private void ResetWindowOpacity() => WindowOpacity = DisplaySettings.DefaultWindowOpacity;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(StealthTooltip))]
     private string _stealthStatusText = "Visible to screen capture";
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(StealthTooltip))]
-    private string _stealthHotkeyText = "Ctrl+Alt+X";
+    private string _stealthHotkeyText = DisplaySettings.DefaultStealthHotkey;
 
     public string StealthTooltip => IsStealthAllowed
         ? StealthStatusText + "  (" + StealthHotkeyText + ")"
         : "Stealth mode isn't enabled for your account. Ask your administrator to turn it on.";
 
     [ObservableProperty]
-    private string _windowHotkeyText = "Ctrl+Alt+H";
+    private string _windowHotkeyText = DisplaySettings.DefaultWindowHotkey;
 
     [ObservableProperty]
-    private string _generateHotkeyText = "Ctrl+Alt+Space";
+    private string _generateHotkeyText = DisplaySettings.DefaultGenerateHotkey;
 
     private bool CanToggleStealth() => IsStealthAllowed;
 

@@ -441,17 +441,17 @@ public sealed partial class SettingsViewModel : ObservableObject
     }
 
     // Shortcuts: stealth, window toggle, answer and code review.
-    [ObservableProperty] private string _stealthHotkey = "Ctrl+Alt+X";
-    [ObservableProperty] private string _windowHotkey = "Ctrl+Alt+H";
-    [ObservableProperty] private string _generateHotkey = "Ctrl+Alt+Space";
-    [ObservableProperty] private string _codeReviewHotkey = "Ctrl+Alt+R";
+    [ObservableProperty] private string _stealthHotkey = DisplaySettings.DefaultStealthHotkey;
+    [ObservableProperty] private string _windowHotkey = DisplaySettings.DefaultWindowHotkey;
+    [ObservableProperty] private string _generateHotkey = DisplaySettings.DefaultGenerateHotkey;
+    [ObservableProperty] private string _codeReviewHotkey = DisplaySettings.DefaultCodeReviewHotkey;
 
     [ObservableProperty] private string _error = "";
 
     public SettingsViewModel(SettingsService settings, TelegramService telegram,
         HumanizerService humanizer, LocalSpeechModel speechModel,
         bool cloudCaptionsAllowed = true, bool codeReviewAllowed = true,
-        int contextBudget = 24_000, Voiceprint? voiceprint = null)
+        int contextBudget = OpenAiSettings.DefaultContextTokenBudget, Voiceprint? voiceprint = null)
     {
         _voice = voiceprint;
         _settings = settings;
@@ -511,10 +511,10 @@ public sealed partial class SettingsViewModel : ObservableObject
         AudioInput = s.Captions.Input;
         CaptionLanguage = s.Captions.Language;
         RecordingFolder = s.Recording.Folder;
-        StealthHotkey = Hotkey.Normalize(s.Display.StealthHotkey, "Ctrl+Alt+X");
-        WindowHotkey = Hotkey.Normalize(s.Display.WindowHotkey, "Ctrl+Alt+H");
-        GenerateHotkey = Hotkey.Normalize(s.Display.GenerateHotkey, "Ctrl+Alt+Space");
-        CodeReviewHotkey = Hotkey.Normalize(s.Display.CodeReviewHotkey, "Ctrl+Alt+R");
+        StealthHotkey = Hotkey.Normalize(s.Display.StealthHotkey, DisplaySettings.DefaultStealthHotkey);
+        WindowHotkey = Hotkey.Normalize(s.Display.WindowHotkey, DisplaySettings.DefaultWindowHotkey);
+        GenerateHotkey = Hotkey.Normalize(s.Display.GenerateHotkey, DisplaySettings.DefaultGenerateHotkey);
+        CodeReviewHotkey = Hotkey.Normalize(s.Display.CodeReviewHotkey, DisplaySettings.DefaultCodeReviewHotkey);
         AnalyzeOnStart = s.Knowledge.AnalyzeOnStart;
 
         IsLoggedIn = telegram.IsLoggedIn;
@@ -601,9 +601,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         s.OpenAi.OpenRouterModel = string.IsNullOrWhiteSpace(OpenRouterModel) ? "openai/gpt-4o-mini" : OpenRouterModel.Trim();
         s.OpenAi.CodeReviewModel = CodeReviewModel.Trim();
         s.OpenAi.OpenRouterBaseUrl = string.IsNullOrWhiteSpace(OpenRouterBaseUrl)
-            ? "https://openrouter.ai/api/v1" : OpenRouterBaseUrl.Trim();
+            ? OpenAiSettings.OpenRouterDefaultBaseUrl : OpenRouterBaseUrl.Trim();
         s.OpenAi.ProxyBaseUrl = string.IsNullOrWhiteSpace(ProxyBaseUrl)
-            ? "https://minetor.example.workers.dev" : ProxyBaseUrl.Trim();
+            ? OpenAiSettings.DefaultProxyBaseUrl : ProxyBaseUrl.Trim();
         s.OpenAi.ProxyToken = ProxyToken.Trim();
         s.Telegram.AutoSend = AutoSend;
         s.Telegram.SendFirstSentenceEarly = SendFirstSentenceEarly;
@@ -649,12 +649,12 @@ public sealed partial class SettingsViewModel : ObservableObject
         Enabled = HumanizerEnabled,
         ApiKey = HumanizerApiKey.Trim(),
         BaseUrl = string.IsNullOrWhiteSpace(HumanizerBaseUrl)
-            ? "https://api.writehuman.ai" : HumanizerBaseUrl.Trim(),
+            ? HumanizerSettings.DefaultBaseUrl : HumanizerBaseUrl.Trim(),
         Tone = string.IsNullOrWhiteSpace(HumanizerTone) ? "casual" : HumanizerTone.Trim(),
         Provider = HumanizerProvider,
         StealthGptApiKey = StealthGptApiKey.Trim(),
         StealthGptBaseUrl = string.IsNullOrWhiteSpace(StealthGptBaseUrl)
-            ? "https://www.stealthgpt.ai" : StealthGptBaseUrl.Trim(),
+            ? HumanizerSettings.StealthGptDefaultBaseUrl : StealthGptBaseUrl.Trim(),
         StealthGptModel = string.IsNullOrWhiteSpace(StealthGptModel) ? "lite" : StealthGptModel.Trim(),
         StealthGptQualityMode = string.IsNullOrWhiteSpace(StealthGptQualityMode) ? "fast" : StealthGptQualityMode.Trim(),
         TimeoutSeconds = timeoutSeconds,
