@@ -22,8 +22,8 @@ public static class AppIdentity
     /// </summary>
     internal static string FromFile(string? exePath)
     {
-        var base_ = Path.GetFileNameWithoutExtension(exePath ?? "");
-        return string.IsNullOrWhiteSpace(base_) ? DefaultName : base_.Trim();
+        var fileName = Path.GetFileNameWithoutExtension(exePath ?? "");
+        return string.IsNullOrWhiteSpace(fileName) ? DefaultName : fileName.Trim();
     }
 
     public static string Name { get; } = FromFile(Environment.ProcessPath);

@@ -127,13 +127,13 @@ public sealed class CaptionDiffer
         // The last line changed wording (same sentence, revised words): change the line
         // already written out, or, if it was written in this same batch, its entry in
         // the batch, rather than adding the changed line twice.
-        void Amend(string text, string w)
+        void Amend(string text, string normalized)
         {
             if (lastIsInBatch) newLines[^1] = text;
             else amended = text;
             _last = text;
-            _lastN = w;
-            Remember(w);
+            _lastN = normalized;
+            Remember(normalized);
         }
 
         if (curFinal != _lastCurFinal)
@@ -143,9 +143,9 @@ public sealed class CaptionDiffer
             var (delta, start, truncated) = GetNewText(curFinal);
             _lastCurFinal = curFinal;
 
-            var ss = SplitSentences(delta);
+            var sentences = SplitSentences(delta);
             bool mergeFirst = false;
-            if (ss.Count > 0 && start > 0 && !AtSentenceBoundary(curFinal, start))
+            if (sentences.Count > 0 && start > 0 && !AtSentenceBoundary(curFinal, start))
             {
                 // the new text starts mid-sentence: take that whole sentence as the
                 // first new one
@@ -155,7 +155,7 @@ public sealed class CaptionDiffer
                 string rest = end == curFinal.Length ? curFinal[prevEnd..] : curFinal[prevEnd..(end + 1)];
                 // The whole sentence replaces the first piece of the delta, and its wraps are
                 // joined with spaces as SplitSentences does.
-                ss[0] = MidSentenceBreak.Replace(LeadingJunk.Replace(rest, ""), " ").Trim();
+                sentences[0] = MidSentenceBreak.Replace(LeadingJunk.Replace(rest, ""), " ").Trim();
                 mergeFirst = true;
             }
 
@@ -166,7 +166,7 @@ public sealed class CaptionDiffer
                                && Normalize(curFinal[..Math.Min(start, curFinal.Length)]).n
                                    .EndsWith(_lastN, StringComparison.Ordinal);
 
-            foreach (string s in ss)
+            foreach (string s in sentences)
             {
                 string n = Normalize(s).n;
                 if (_last != null)
@@ -204,11 +204,11 @@ public sealed class CaptionDiffer
         // end of the base: amend it rather than show it as pending.
         if (_last != null && curTail.Length > 0 && !Normalize(curFinal).n.EndsWith(_lastN, StringComparison.Ordinal))
         {
-            string tn = Normalize(curTail).n;
-            if (SameSentence(_lastN, tn))                 // pending tail repeats that same sentence
+            string tailN = Normalize(curTail).n;
+            if (SameSentence(_lastN, tailN))              // pending tail repeats that same sentence
             {
-                if (_lastCommitted && ShouldAmend(_last, _lastN, curTail, tn))
-                    Amend(curTail, tn);
+                if (_lastCommitted && ShouldAmend(_last, _lastN, curTail, tailN))
+                    Amend(curTail, tailN);
                 // The tail is cleared even when no amendment is sent, so a repeat of the last line
                 // is never shown as pending.
                 curTail = "";
@@ -475,18 +475,18 @@ public sealed class CaptionDiffer
             if (start == null && prevNorm >= 36)
             {
                 truncated = true;
-                const int words = 24;
+                const int skippedLetters = 24;
                 // Example: with 100 letters, letters 28 to 76 (48) are looked up. With 36, it
                 // looks up letters 0 to 12, the least this tries.
-                int from = Math.Max(0, prevNorm - words - 48);
-                int to = prevNorm - words;                        // the last letters may have been revised
+                int from = Math.Max(0, prevNorm - skippedLetters - 48);
+                int to = prevNorm - skippedLetters;               // the last letters may have been revised
                 string begin = prev[from..to];
                 int idx = cur.LastIndexOf(begin, StringComparison.Ordinal);
                 if (idx >= 0)
                 {
                     // The 24 skipped last letters are taken as still present after the match,
                     // capped at the new base's end.
-                    int matched = Math.Min(idx + begin.Length + words, cur.Length) - 1;
+                    int matched = Math.Min(idx + begin.Length + skippedLetters, cur.Length) - 1;
                     int after = curMap[matched] + 1;                        // match + skipped part
                     // start at the sentence start when it is close by
                     int zoomed = after > 0 ? LastSentenceEnd(curFinal, after - 1) : -1;

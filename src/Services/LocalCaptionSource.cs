@@ -168,7 +168,7 @@ public sealed class LocalCaptionSource : SnapshotCaptionSource
 
             var reader = _chunks!.Reader;
             var buffer = new List<float>(SampleRate); // 16 kHz mono samples awaiting a full VAD window
-            var everSpoke = DateTime.UtcNow; // when audio last arrived
+            var lastHeard = DateTime.UtcNow; // when audio last arrived
             bool settled = true; // whether we've already padded the current quiet stretch, so we don't do it again every loop iteration
             bool? previousWasOwn = null;
             long previousEnd = -1; // end of the previous phrase in samples, -1 before the first one
@@ -207,10 +207,10 @@ public sealed class LocalCaptionSource : SnapshotCaptionSource
                 var now = DateTime.UtcNow;
                 if (heard)
                 {
-                    everSpoke = now;
+                    lastHeard = now;
                     settled = false;
                 }
-                else if (!settled && now - everSpoke >= QuietBeforePad)
+                else if (!settled && now - lastHeard >= QuietBeforePad)
                 {
                     // Zeros long enough for the VAD's 0.4 s silence to close the last open phrase.
                     buffer.AddRange(new float[PadSamples]);

@@ -200,8 +200,8 @@ public sealed class SessionRecorder
             // name order.
             return new DirectoryInfo(dir).GetFiles("*.png")
                 .OrderBy(f => f.LastWriteTimeUtc.Ticks / TimeSpan.TicksPerSecond)
-                .ThenBy(f => ShotOrder(f.Name).Item1, StringComparer.Ordinal)
-                .ThenBy(f => ShotOrder(f.Name).Item2).Select(f => f.FullName).ToList();
+                .ThenBy(f => ShotOrder(f.Name).Base, StringComparer.Ordinal)
+                .ThenBy(f => ShotOrder(f.Name).Number).Select(f => f.FullName).ToList();
         }
         catch (IOException) { return Array.Empty<string>(); }
         catch (UnauthorizedAccessException) { return Array.Empty<string>(); }

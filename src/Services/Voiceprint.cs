@@ -230,10 +230,10 @@ public sealed class Voiceprint
             var cut = phrase.Length;
             if (i < raw.Count - 1)
             {
-                var raw_i = raw[i].End * SplitStep + SplitStep;
-                var raw_next = raw[i + 1].Start * SplitStep + SplitStep;
-                cut = QuietestPoint(phrase, Math.Max(previousCut, raw_i - SplitCutSearch),
-                    Math.Min(phrase.Length, raw_next + SplitCutSearch));
+                var runEnd = raw[i].End * SplitStep + SplitStep;
+                var nextStart = raw[i + 1].Start * SplitStep + SplitStep;
+                cut = QuietestPoint(phrase, Math.Max(previousCut, runEnd - SplitCutSearch),
+                    Math.Min(phrase.Length, nextStart + SplitCutSearch));
             }
             result.Add((previousCut, cut, raw[i].IsUser));
             previousCut = cut;
